@@ -365,6 +365,8 @@ public partial class SpreadsheetEditor : UserControl
 
     private bool RequestUserEditRecalculation(SpreadsheetViewModel sheet)
     {
+        // The edit may have added or dropped a reference to another sheet.
+        sheetDependencies[sheet] = new HashSet<string>(sheet.ReferencedSheetNames(), StringComparer.OrdinalIgnoreCase);
         CancelScheduledEditRecalculation(sheet);
         // While the cell editor or the formula bar is in use on this sheet, recalculation waits
         // until editing ends.
