@@ -1,4 +1,4 @@
-// The shortest host: a window holding the editor, which opens the .xlsx file named as the argument
+// The shortest host: a window with the editor, which opens the .xlsx file named as the argument
 // and saves the active sheet back to it with Ctrl+S.
 using System.IO;
 using Avalonia;
@@ -17,7 +17,7 @@ internal sealed class App : Application
     public override void OnFrameworkInitializationCompleted()
     {
         var desktop = (IClassicDesktopStyleApplicationLifetime)ApplicationLifetime!;
-        var path = desktop.Args is [var first, ..] ? first : "workbook.xlsx";
+        var path = desktop.Args is [var first, ..] ? first : "book.xlsx";
         var editor = new SpreadsheetEditor.Controls.SpreadsheetEditor();
         var window = new Window { Title = path, Content = editor, Width = 1000, Height = 650 };
         window.Opened += async (_, _) =>
@@ -26,15 +26,13 @@ internal sealed class App : Application
             await using var file = File.OpenRead(path);
             await editor.LoadXlsxAsync(file);
         };
-        // Tunnelling, so that the key is seen even while a cell or the formula bar is being edited.
+        // Tunnelling, so that Ctrl+S is seen while a cell or the formula bar is being edited too.
         window.AddHandler(InputElement.KeyDownEvent, (_, e) =>
         {
             if (e.Key != Key.S || e.KeyModifiers != KeyModifiers.Control) return;
             using var file = File.Create(path);
             editor.SaveXlsx(file);
-            e.Handled = true;
         }, RoutingStrategies.Tunnel);
         desktop.MainWindow = window;
-        base.OnFrameworkInitializationCompleted();
     }
 }

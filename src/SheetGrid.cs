@@ -84,12 +84,6 @@ public sealed class SheetGrid : Control
         if (CellRect(sheet.ActiveCell) is { } active) context.DrawRectangle(new Pen(Brushes.SeaGreen, 2), active);
     }
 
-    protected override Size MeasureOverride(Size availableSize)
-    {
-        editor.Measure(editingRect.Size);
-        return default;
-    }
-
     protected override Size ArrangeOverride(Size finalSize)
     {
         editor.Arrange(editingRect);

@@ -45,7 +45,6 @@ public partial class SpreadsheetEditor
 
     public SpreadsheetEditor()
     {
-        Grid = new SheetGrid();
         Grid.CellSelected += SetActiveCell;
         Grid.EditEnded += () => CompleteDeferredEditRecalculation(vm);
         formulaBar.GotFocus += (_, _) => formulaBarEditSheet = vm;
@@ -55,9 +54,7 @@ public partial class SpreadsheetEditor
         };
         formulaBar.KeyDown += (_, e) =>
         {
-            if (e.Key != Key.Enter || formulaBar.IsReadOnly) return;
-            vm.EditCell(vm.ActiveCell, formulaBar.Text ?? "");
-            e.Handled = true;
+            if (e.Key == Key.Enter && !formulaBar.IsReadOnly) vm.EditCell(vm.ActiveCell, formulaBar.Text ?? "");
         };
         DockPanel.SetDock(formulaBar, Dock.Top);
         DockPanel.SetDock(tabs, Dock.Bottom);
@@ -69,7 +66,7 @@ public partial class SpreadsheetEditor
     public event EventHandler? ContentChanged;
 
     // The name hides Avalonia's Grid inside this class.
-    private SheetGrid Grid { get; }
+    private SheetGrid Grid { get; } = new();
 
     /// <summary>
     /// Opens an .xlsx file: the first sheet shows its visible part at once, then whole; any other
@@ -165,8 +162,7 @@ public partial class SpreadsheetEditor
     private void SetActiveCell(CellAddress address)
     {
         vm.ActiveCell = address;
-        formulaBar.Text = vm.GetCell(address).Text;
-        Grid.InvalidateVisual();
+        OnSheetChanged(this, EventArgs.Empty);
     }
 
     // While a sheet is shown, its changes redraw the grid and keep the formula bar on the active cell.

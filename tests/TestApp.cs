@@ -24,7 +24,7 @@ public class TestApp : Application
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>().UseHeadless(new());
 }
 
-/// <summary>A window hosting the editor, driven as a user drives it.</summary>
+// A window hosting the editor, driven as a user drives it.
 public sealed class Host
 {
     public readonly Controls.SpreadsheetEditor Editor = new();
@@ -39,7 +39,10 @@ public sealed class Host
 
     public SpreadsheetViewModel Sheet => (SpreadsheetViewModel)Editor.DataContext!;
 
-    public string[] Tabs => Editor.GetLogicalDescendants().OfType<Button>().Select(tab => (string)tab.Content!).ToArray();
+    public string[] Tabs => [.. Editor.GetLogicalDescendants().OfType<Button>().Select(tab => (string)tab.Content!)];
+
+    /// <summary>The active sheet is editable and no tab says it is loading or has failed.</summary>
+    public bool Loaded => !FormulaBar.IsReadOnly && !Tabs.Any(tab => tab.EndsWith(')'));
 
     public TextBox FormulaBar => Editor.GetLogicalDescendants().OfType<TextBox>().First();
 
@@ -51,7 +54,7 @@ public sealed class Host
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>Clicks a cell of the grid's first rows and columns, at the default width.</summary>
+    // At the default column width.
     public void ClickCell(int row, int column)
     {
         var point = Grid.TranslatePoint(new Point(64 * column + 30, 22 * row + 11), Window)!.Value;

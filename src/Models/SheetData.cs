@@ -5,22 +5,20 @@ using Avalonia.Media;
 namespace SpreadsheetEditor.Controls.Models;
 
 /// <summary>
-/// What one sheet holds when a host loads it or it is read from a file. Each cell text is a value,
-/// or a formula when it starts with '='; cells left out are blank.
+/// What one sheet holds when a host loads it or a file is read: cell texts (a value, or a formula
+/// starting with '='; cells left out are blank), names such as "Total" for "Sheet1!$B$5", merged
+/// ranges such as "A1:B2", data bars, the first columns' widths in .xlsx units and the tab colour.
 /// </summary>
 public sealed record SheetData(int RowCount, int ColumnCount)
 {
     public Dictionary<CellAddress, string> Cells { get; init; } = [];
 
-    /// <summary>Defined names and what they refer to, e.g. "Total" and "Sheet1!$B$5".</summary>
     public Dictionary<string, string> Names { get; init; } = new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Merged ranges such as "A1:B2".</summary>
     public List<string> Merges { get; init; } = [];
 
     public List<DataBar> DataBars { get; init; } = [];
 
-    /// <summary>Widths of the first columns, in the character units of an .xlsx file.</summary>
     public List<double> ColumnWidths { get; init; } = [];
 
     public Color? TabColor { get; init; }

@@ -27,7 +27,7 @@ public sealed class SpreadsheetViewModel
     public List<DataBar> DataBars { get; } = [];
     public List<ColumnViewModel> Columns { get; } = [];
     public int RowCount { get; private set; }
-    public int ColumnCount { get; private set; }
+    public int ColumnCount => Columns.Count;
     public CellAddress ActiveCell { get; set; }
     public IReadOnlyDictionary<CellAddress, SheetCell> Cells => cells;
 
@@ -38,7 +38,6 @@ public sealed class SpreadsheetViewModel
     {
         cells.Clear();
         RowCount = rows;
-        ColumnCount = columns;
         Columns.Clear();
         for (var column = 0; column < columns; column++) Columns.Add(new ColumnViewModel());
     }
@@ -49,9 +48,7 @@ public sealed class SpreadsheetViewModel
         return cell;
     }
 
-    /// <summary>
-    /// A user's edit. The gate decides whether the sheet recalculates at once; with no gate it does.
-    /// </summary>
+    /// <summary>A user's edit: the gate says whether to recalculate at once; with no gate it does.</summary>
     public void EditCell(CellAddress address, string text)
     {
         GetCell(address).Text = text;
@@ -87,10 +84,7 @@ public sealed class SpreadsheetViewModel
         OnChanged();
     }
 
-    /// <summary>
-    /// The names of the other sheets that this sheet's formulas refer to. It reads no cell, so it
-    /// may run off the UI thread.
-    /// </summary>
+    /// <summary>The other sheets that the formulas refer to. It reads no cell, so any thread may call it.</summary>
     public IEnumerable<string> ReferencedSheetNames()
     {
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

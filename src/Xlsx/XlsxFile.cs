@@ -15,16 +15,9 @@ namespace SpreadsheetEditor.Controls.Xlsx;
 /// <summary>Writes one sheet to an .xlsx file and reads worksheets of one, with ClosedXML.</summary>
 public static class XlsxFile
 {
-    public static void Write(
-        Stream stream,
-        IReadOnlyDictionary<CellAddress, string> cells,
-        IReadOnlyDictionary<string, string> names,
-        IReadOnlyList<string> merges,
-        string sheetName,
-        IReadOnlyList<DataBar> dataBars,
-        IReadOnlyList<object> charts,
-        IReadOnlyList<double> columnWidths,
-        Color? tabColor)
+    public static void Write(Stream stream, IReadOnlyDictionary<CellAddress, string> cells,
+        IReadOnlyDictionary<string, string> names, IReadOnlyList<string> merges, string sheetName,
+        IReadOnlyList<DataBar> dataBars, IReadOnlyList<object> charts, IReadOnlyList<double> columnWidths, Color? tabColor)
     {
         // ClosedXML writes no chart part, and nothing here makes a chart, so charts is always empty.
         using var workbook = new XLWorkbook();
@@ -57,11 +50,7 @@ public static class XlsxFile
 
     /// <summary>The top-left rows x columns of one sheet of the file.</summary>
     public static SheetData ReadWorksheetPreview(
-        byte[] bytes,
-        XlsxSheetMetadata sheetMetadata,
-        int rows,
-        int columns,
-        CancellationToken cancellationToken)
+        byte[] bytes, XlsxSheetMetadata sheetMetadata, int rows, int columns, CancellationToken cancellationToken)
     {
         using var workbook = Open(bytes);
         return ReadWorksheet(workbook.Worksheet(sheetMetadata.Name), rows, columns, cancellationToken);
