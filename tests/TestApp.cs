@@ -14,6 +14,8 @@ using SpreadsheetEditor.Controls;
 using SpreadsheetEditor.Controls.ViewModels;
 
 [assembly: AvaloniaTestApplication(typeof(SpreadsheetEditor.Tests.TestApp))]
+// The tests share one UI thread, where one test's waiting would run another's steps.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SpreadsheetEditor.Tests;
 
