@@ -97,7 +97,6 @@ public sealed class SheetGrid : Control
         var point = e.GetPosition(this);
         foreach (var (row, column, cell) in VisibleCells())
             if (cell.Contains(point)) CellSelected?.Invoke(new CellAddress(row, column));
-        InvalidateVisual();
     }
 
     protected override void OnPointerWheelChanged(PointerWheelEventArgs e)
