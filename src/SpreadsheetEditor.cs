@@ -116,14 +116,14 @@ public partial class SpreadsheetEditor : UserControl
         sheetDependencies.Clear();
         pendingUserRecalculations.Clear();
         pendingSheetActivationIndex = null;
-        for (var staticIndex = 0; staticIndex < staged.Count; staticIndex++)
+        for (var sheetIndex = 0; sheetIndex < staged.Count; sheetIndex++)
         {
-            var sheet = staged[staticIndex];
+            var sheet = staged[sheetIndex];
             sheets.Add(sheet);
             // Every staged sheet, the first included, counts as loading until its full data
             // replaces it.
             loadingSheets.Add(sheet);
-            stagedSheetIndexes[sheet] = staticIndex;
+            stagedSheetIndexes[sheet] = sheetIndex;
             ConfigureWorkbookFormulaResolution(sheet);
         }
         // Sheet 0 was built from the preview data already, so only its full read remains.
