@@ -145,9 +145,7 @@ public partial class SpreadsheetEditor : UserControl
             !activeSheetLoadIndexes.Add(sheetIndex))
             return;
         failedSheetLoadIndexes.Remove(sheetIndex);
-        var previewSize = Grid.SuggestedPreviewSize();
-        var previewRows = previewSize.rows;
-        var previewColumns = previewSize.columns;
+        var (previewRows, previewColumns) = Grid.SuggestedPreviewSize();
         RebuildTabs();
         // Fire-and-forget: all failures are caught inside and reported through
         // MarkStagedSheetLoadFailed.
@@ -388,9 +386,7 @@ public partial class SpreadsheetEditor : UserControl
     }
 
     private bool IsActivelyEditing(SpreadsheetViewModel sheet) =>
-        sheet == vm
-            ? Grid.IsEditing || formulaBarEditSheet == sheet && formulaBar?.IsFocused == true
-            : false;
+        sheet == vm && (Grid.IsEditing || formulaBarEditSheet == sheet && formulaBar.IsFocused);
 
     private void CompleteDeferredEditRecalculation(SpreadsheetViewModel sheet)
     {
